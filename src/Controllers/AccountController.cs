@@ -36,7 +36,7 @@ namespace InstaVibe.Controllers
                 if (string.IsNullOrEmpty(model.LoginInput))
                 {
                     TempData["ErrorMessage"] = "Email or Username cannot be empty.";
-                    return View(model);
+                    return View("Login", model);
                 }
 
                 // ❶ REGULAR USER LOGIN (email OR username)
@@ -247,10 +247,10 @@ namespace InstaVibe.Controllers
 
                         using (SmtpClient smtp = new SmtpClient())
                         {
-                            smtp.Connect("smtp.gmail.com", 587, MailKit.Security.SecureSocketOptions.StartTls);
+                            smtp.Connect(ConfigurationManager.AppSettings["SmtpHost"], int.Parse(ConfigurationManager.AppSettings["SmtpPort"]), MailKit.Security.SecureSocketOptions.StartTls);
 
-                            // Gmail app password
-                            smtp.Authenticate("noreply@mailer.example", "<SMTP_APP_PASSWORD>");
+                            // Mail account from Web.config
+                            smtp.Authenticate(ConfigurationManager.AppSettings["SmtpUser"], ConfigurationManager.AppSettings["SmtpPassword"]);
                             smtp.Send(mail);
                             smtp.Disconnect(true);
                         }

@@ -1,0 +1,9 @@
+namespace InstaVibe.Services
+{
+    public enum AvScanResult
+    {
+        Clean,
+        Infected,
+        Error
+    }
+}
