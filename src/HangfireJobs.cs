@@ -61,13 +61,10 @@ namespace instavibe
                     // Add to the Messages table so it appears in the chat for both users
                   
                         string insertMessageSql = @"
-        INSERT INTO Messages (sender_id, receiver_id, message_text, created_at)
+        INSERT INTO Messages (sender_id, receiver_id, message_text, sent_at)
         VALUES 
-        (@sid, @rid, @text, SYSDATETIME()), 
-        (@rid, @sid, @text, SYSDATETIME())";
+        (@sid, @rid, @text, SYSDATETIME())";
 
-                        // Each message is inserted twice with the user ids swapped, one row for
-                        // each user's side of the conversation.
                         SqlParameter[] messageParams = new SqlParameter[] {
             new SqlParameter("@sid", senderId),
             new SqlParameter("@rid", receiverId),
@@ -89,7 +86,7 @@ namespace instavibe
                     };
 
                     // If this update fails after the insert succeeded, the row keeps is_sent = 0
-                    // and the next run inserts both copies again.
+                    // and the next run inserts the message again.
                     DatabaseHelper.ExecuteNonQuery(markSentSql, updateParams);
                 }
 

@@ -441,7 +441,7 @@ namespace InstaVibe.Controllers
                 }
 
                 Hangfire.BackgroundJob.Schedule(
-                    () => ProcessScheduledMessage(scheduledId),
+                    () => ScheduledMessageProcessor.ProcessScheduledMessage(scheduledId),
                     scheduledUtc
                 );
 
@@ -527,7 +527,7 @@ namespace InstaVibe.Controllers
             using (SqlConnection con = new SqlConnection(connectionString))
             {
                 con.Open();
-                string query = @"INSERT INTO Messages (ReceiverId, MessageText, SentAt)
+                string query = @"INSERT INTO Messages (receiver_id, message_text, sent_at)
                   VALUES (@rid, @msg, GETDATE())";
                 using (SqlCommand cmd = new SqlCommand(query, con))
                 {

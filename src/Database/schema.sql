@@ -119,9 +119,10 @@ CREATE TABLE IF NOT EXISTS followers (
   PRIMARY KEY (follower_user_id, following_user_id)
 ) DEFAULT CHARSET=utf8mb4;
 
+-- sender_id may be NULL: Chat.SendScheduledMessages inserts a message without a sender.
 CREATE TABLE IF NOT EXISTS Messages (
   message_id INT AUTO_INCREMENT PRIMARY KEY,
-  sender_id INT NOT NULL,
+  sender_id INT NULL,
   receiver_id INT NOT NULL,
   message_text TEXT NULL,
   media_url VARCHAR(400) NULL,
