@@ -34,18 +34,22 @@ $SQL instavibe < "$SITE/Database/schema.sql"
 $SQL instavibe < "$SITE/Database/seed.sql"
 
 # --- SMTP stand-in on 127.0.0.1:2525 with a certificate this machine trusts ---
+# The certificate is made once per machine (Mono's store can't hold two with the same subject).
 SMTP="$RUN/smtp"
-mkdir -p "$SMTP"
-CERT=/usr/local/share/ca-certificates/instavibe-smtp.crt
-if [ ! -f "$CERT" ] || [ ! -f "$SMTP/key.pem" ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -keyout "$SMTP/key.pem" -out "$SMTP/cert.pem" \
+KEYS=/etc/instavibe-smtp
+mkdir -p "$SMTP" "$KEYS"
+if [ ! -f "$KEYS/key.pem" ]; then
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -keyout "$KEYS/key.pem" -out "$KEYS/cert.pem" \
     -subj "/CN=localhost" -addext "subjectAltName=DNS:localhost,IP:127.0.0.1,DNS:127.0.0.1" \
     -addext "basicConstraints=critical,CA:TRUE" >/dev/null 2>&1
-  cp "$SMTP/cert.pem" "$CERT"
+fi
+CERT=/usr/local/share/ca-certificates/instavibe-smtp.crt
+if ! cmp -s "$KEYS/cert.pem" "$CERT"; then
+  cp "$KEYS/cert.pem" "$CERT"
   update-ca-certificates >/dev/null 2>&1
 fi
 if [ ! -f "$SMTP/pid" ] || ! kill -0 "$(cat "$SMTP/pid")" 2>/dev/null; then
-  /usr/bin/python3 "$ROOT/stubs/smtp/smtp_server.py" 2525 "$SMTP/mail" "$SMTP/cert.pem" "$SMTP/key.pem" \
+  /usr/bin/python3 "$ROOT/stubs/smtp/smtp_server.py" 2525 "$SMTP/mail" "$KEYS/cert.pem" "$KEYS/key.pem" \
     noreply@mailer.example local-smtp-password >"$SMTP/log" 2>&1 &
   echo $! > "$SMTP/pid"
 fi
