@@ -181,9 +181,10 @@ namespace InstaVibe.Models
 
         public static void InsertReport(int postId, int reportedUserId, int reporterId, string reason)
         {
-            Scalar(@"INSERT INTO Reports (post_id, reported_user_id, reported_by_user_id, reason, reported_at)
-                     VALUES (@p, @reported, @reporter, @reason, GETDATE())",
-                "@p", postId, "@reported", reportedUserId, "@reporter", reporterId, "@reason", reason);
+            ExecuteNonQuery(@"INSERT INTO Reports (post_id, reported_user_id, reported_by_user_id, reason, reported_at)
+                     VALUES (@p, @reported, @reporter, @reason, GETDATE())", new[] {
+                new SqlParameter("@p", postId), new SqlParameter("@reported", reportedUserId),
+                new SqlParameter("@reporter", reporterId), new SqlParameter("@reason", reason) });
         }
 
         public static bool HasFiveUniqueReportsOnPost(int postId)
@@ -194,7 +195,7 @@ namespace InstaVibe.Models
         // Removes a post from view the way the admin does: IsDeleted = 1, which the feed filters.
         public static void DeletePost(int postId)
         {
-            Scalar("UPDATE Posts SET IsDeleted = 1 WHERE post_id = @p", "@p", postId);
+            ExecuteNonQuery("UPDATE Posts SET IsDeleted = 1 WHERE post_id = @p", new[] { new SqlParameter("@p", postId) });
         }
 
         public static void AddNotification(int senderId, int receiverId, string type, string message)

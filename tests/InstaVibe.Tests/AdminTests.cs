@@ -25,12 +25,6 @@ public class AdminTests
     static async Task<JsonElement> Assign(Site admin, string staffId, string roles) =>
         await admin.PostJson("/Admin/AssignStaffTasks", ("staffId", staffId), ("rolesCsv", roles));
 
-    static async Task<string> CreatePost(Site user, string caption)
-    {
-        await user.Http.PostAsync("/Home/Create", new MultipartFormDataContent { { new StringContent(caption), "caption" }, { new ByteArrayContent("png"u8.ToArray()), "UploadedFile", caption + ".png" } });
-        return Db("SELECT post_id FROM Posts WHERE caption = @p0", caption).ToString();
-    }
-
     static bool Lists(JsonElement list, string field, string value) => list.EnumerateArray().Any(e => e.GetProperty(field).ToString() == value);
 
     [Fact]
@@ -116,7 +110,7 @@ public class AdminTests
     {
         var a = new Site(); var (aName, aId) = await a.SignedInUser();
         var b = new Site(); var (_, bId) = await b.SignedInUser();
-        string aPost = await CreatePost(a, Site.Unique("cap")), bPost = await CreatePost(b, Site.Unique("cap"));
+        string aPost = (await a.NewPost()).Id, bPost = (await b.NewPost()).Id;
         await b.Post("/Home/ToggleLike", ("postId", aPost));
         await b.Post("/Home/PostComment", ("postId", aPost), ("text", "nice"));
         await b.Post("/Home/ReportPost", ("postId", aPost), ("reason", "spam"));
@@ -161,8 +155,8 @@ public class AdminTests
     {
         var user = new Site();
         await user.SignedInUser();
-        string keep = Site.Unique("cap"), drop = Site.Unique("cap");
-        string kept = await CreatePost(user, keep), dropped = await CreatePost(user, drop);
+        var (kept, _, keep) = await user.NewPost();
+        var (dropped, _, drop) = await user.NewPost();
         var admin = await Admin();
         Assert.True(Lists(await admin.GetJson("/Admin/GetAllPosts"), "Caption", drop));
 

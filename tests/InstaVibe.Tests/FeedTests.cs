@@ -4,26 +4,6 @@ using Xunit;
 // Feed, posts, likes, comments, reports, search, explore and theme (HomeController, ExploreController, ReportController, ThemeController).
 public class FeedTests
 {
-    static readonly byte[] Jpeg = { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3, 0xFF, 0xD9 };
-
-    static async Task<JsonElement> Upload(Site s, string caption, string fileName, byte[] data)
-    {
-        var form = new MultipartFormDataContent { { new StringContent(caption), "caption" } };
-        if (data != null) form.Add(new ByteArrayContent(data), "UploadedFile", fileName);
-        var r = await s.Http.PostAsync("/Home/Create", form);
-        return JsonDocument.Parse(await r.Content.ReadAsStringAsync()).RootElement;
-    }
-
-    // Creates a post through the create form; returns its id, media URL and caption.
-    static async Task<(string Id, string Url, string Caption)> NewPost(Site s, string ext = ".jpg")
-    {
-        string caption = Site.Unique("cap");
-        var r = await Upload(s, caption, Site.Unique("f") + ext, Jpeg);
-        Assert.True(r.GetProperty("success").GetBoolean(), r.ToString());
-        string url = r.GetProperty("url").GetString();
-        return (Site.Scalar("SELECT post_id FROM Posts WHERE media_url = @p0", url).ToString(), url, caption);
-    }
-
     // The feed's markup for one post (empty when the post is not in the feed).
     static string Section(string html, string postId)
     {
@@ -41,9 +21,9 @@ public class FeedTests
         var student = new Site(); var alumnus = new Site();
         var (sName, _) = await student.SignedInUser();
         var (aName, _) = await alumnus.SignedInUser(DateTime.Now.Year - 6);
-        var older = await NewPost(student);
+        var older = await student.NewPost();
         await Task.Delay(1100);
-        var newer = await NewPost(alumnus, ".mp4");
+        var newer = await alumnus.NewPost(".mp4");
         await student.PostJson("/Home/ToggleLike", ("postId", newer.Id));
 
         string html = await student.Get("/Home/Index");
@@ -60,21 +40,21 @@ public class FeedTests
     {
         var s = new Site();
         await s.SignedInUser();
-        var post = await NewPost(s);
+        var post = await s.NewPost();
         Assert.Contains(post.Caption, Section(await s.Get("/Home/Index"), post.Id));
-        Assert.Equal(Jpeg, await s.Http.GetByteArrayAsync(post.Url));
-        await NewPost(s, ".mov");
+        Assert.Equal(Site.Jpeg, await s.Http.GetByteArrayAsync(post.Url));
+        await s.NewPost(".mov");
 
         async Task Refused(Site site, string file, byte[] data, string message)
         {
-            var r = await Upload(site, "x", file, data);
+            var r = await site.CreatePost("x", file, data);
             Assert.False(r.GetProperty("success").GetBoolean());
             Assert.Contains(message, r.GetProperty("message").GetString());
         }
-        await Refused(s, Site.Unique("f") + ".gif", Jpeg, "Only JPG, PNG, MP4, and MOV");
+        await Refused(s, Site.Unique("f") + ".gif", Site.Jpeg, "Only JPG, PNG, MP4, and MOV");
         await Refused(s, Site.Unique("f") + ".png", new byte[5 * 1024 * 1024 + 1], "less than 5MB");
         await Refused(s, null, null, "valid file");
-        await Refused(new Site(), Site.Unique("f") + ".jpg", Jpeg, "Session expired");
+        await Refused(new Site(), Site.Unique("f") + ".jpg", Site.Jpeg, "Session expired");
     }
 
     [Fact]
@@ -84,7 +64,7 @@ public class FeedTests
         var (_, ownerId) = await owner.SignedInUser();
         var (_, aId) = await a.SignedInUser();
         var (bName, _) = await b.SignedInUser();
-        var post = await NewPost(owner);
+        var post = await owner.NewPost();
 
         await a.PostJson("/Home/ToggleLike", ("postId", post.Id));
         await Task.Delay(1100);
@@ -109,7 +89,7 @@ public class FeedTests
         var owner = new Site(); var other = new Site();
         var (_, ownerId) = await owner.SignedInUser();
         var (otherName, otherId) = await other.SignedInUser();
-        var post = await NewPost(owner);
+        var post = await owner.NewPost();
         await other.PostJson("/Home/PostComment", ("postId", post.Id), ("text", "first"));
         await Task.Delay(1100);
         await owner.PostJson("/Home/PostComment", ("postId", post.Id), ("text", "second"));
@@ -127,7 +107,7 @@ public class FeedTests
     {
         var owner = new Site(); var other = new Site();
         await owner.SignedInUser(); await other.SignedInUser();
-        var post = await NewPost(owner);
+        var post = await owner.NewPost();
         string caption = Site.Unique("edited");
         Assert.True((await owner.PostJson("/Home/EditPost", ("postId", post.Id), ("caption", caption))).GetProperty("success").GetBoolean());
         Assert.Contains(caption, Section(await owner.Get("/Home/Index"), post.Id));
@@ -148,7 +128,7 @@ public class FeedTests
     {
         var owner = new Site();
         var (_, ownerId) = await owner.SignedInUser();
-        var post = await NewPost(owner);
+        var post = await owner.NewPost();
         var reporters = Enumerable.Range(0, 5).Select(_ => new Site()).ToArray();
         var ids = await Task.WhenAll(reporters.Select(async r => (await r.SignedInUser()).Id));
 
@@ -191,7 +171,7 @@ public class FeedTests
     {
         var s = new Site();
         var (name, _) = await s.SignedInUser();
-        var post = await NewPost(s);
+        var post = await s.NewPost();
         string html = await s.Get("/Explore/Index");
         Assert.Contains("<img src=\"" + post.Url + "\"", html);
         Assert.Contains(post.Caption, html);

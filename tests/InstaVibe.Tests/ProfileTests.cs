@@ -20,30 +20,18 @@ public class ProfileTests
     static async Task<string> FinalPath(Site s, string path) =>
         (await s.Http.GetAsync(path)).RequestMessage!.RequestUri!.AbsolutePath;
 
-    static async Task<HttpResponseMessage> Upload(Site s, string path, string field, string fileName, byte[] bytes, params (string, string)[] fields)
+    // Posts the CV upload form (field cvFile; no file when fileName is null).
+    static async Task<JsonElement> UploadCV(Site s, string fileName, byte[] bytes)
     {
         var form = new MultipartFormDataContent();
-        foreach (var (k, v) in fields) form.Add(new StringContent(v), k);
         if (fileName != null)
         {
             var file = new ByteArrayContent(bytes);
             file.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
-            form.Add(file, field, fileName);
+            form.Add(file, "cvFile", fileName);
         }
-        return await s.Http.PostAsync(path, form);
-    }
-
-    static async Task<JsonElement> UploadJson(Site s, string field, string fileName, byte[] bytes) =>
-        JsonDocument.Parse(await (await Upload(s, "/AlumniProfile/UploadCV", field, fileName, bytes)).Content.ReadAsStringAsync()).RootElement;
-
-    // A post made through Home/Create; returns its caption and media URL.
-    static async Task<(string Caption, string Url)> CreatePost(Site s)
-    {
-        string caption = Site.Unique("cap");
-        var r = await Upload(s, "/Home/Create", "UploadedFile", Site.Unique("p") + ".png", new byte[] { 0x89, 0x50, 0x4E, 0x47 }, ("caption", caption));
-        var json = JsonDocument.Parse(await r.Content.ReadAsStringAsync()).RootElement;
-        Assert.True(json.GetProperty("success").GetBoolean());
-        return (caption, json.GetProperty("url").GetString()!);
+        var r = await s.Http.PostAsync("/AlumniProfile/UploadCV", form);
+        return JsonDocument.Parse(await r.Content.ReadAsStringAsync()).RootElement;
     }
 
     [Fact]
@@ -51,7 +39,7 @@ public class ProfileTests
     {
         var s = new Site();
         var me = await s.SignedInUser();
-        var post = await CreatePost(s);
+        var post = await s.NewPost();
         var other = await new Site().SignedInUser();
         Follow(other.Id, me.Id);
         string html = await s.Get("/SelfProfile/Index");
@@ -80,7 +68,7 @@ public class ProfileTests
         var target = new Site();
         string name = Site.Unique("Target ");
         var t = await target.SignedInUser(fullName: name);
-        var post = await CreatePost(target);
+        var post = await target.NewPost();
         var viewer = new Site();
         var v = await viewer.SignedInUser();
         string html = await viewer.Get("/PublicProfile/Index/" + t.Id);
@@ -180,7 +168,7 @@ public class ProfileTests
         var s = new Site();
         var alum = await s.SignedInUser(AlumnusYear);
         byte[] pdf = System.Text.Encoding.ASCII.GetBytes("%PDF-1.4\n" + Site.Unique("cv") + "\n%%EOF\n");
-        var r = await UploadJson(s, "cvFile", "my cv.PDF", pdf);
+        var r = await UploadCV(s, "my cv.PDF", pdf);
         Assert.True(r.GetProperty("success").GetBoolean());
         string url = r.GetProperty("cvUrl").GetString()!;
         Assert.StartsWith("/Uploads/CVs/", url);
@@ -195,9 +183,9 @@ public class ProfileTests
         var s = new Site();
         var alum = await s.SignedInUser(AlumnusYear);
         var pdf = new byte[] { 0x25, 0x50, 0x44, 0x46 };
-        Assert.Equal("Only PDF allowed", (await UploadJson(s, "cvFile", "cv.docx", pdf)).GetProperty("message").GetString());
-        Assert.Equal("No file selected", (await UploadJson(s, "cvFile", null, null)).GetProperty("message").GetString());
-        Assert.Equal("Not logged in", (await UploadJson(new Site(), "cvFile", "cv.pdf", pdf)).GetProperty("message").GetString());
+        Assert.Equal("Only PDF allowed", (await UploadCV(s, "cv.docx", pdf)).GetProperty("message").GetString());
+        Assert.Equal("No file selected", (await UploadCV(s, null, null)).GetProperty("message").GetString());
+        Assert.Equal("Not logged in", (await UploadCV(new Site(), "cv.pdf", pdf)).GetProperty("message").GetString());
         Assert.Null(Site.Scalar("SELECT cv_url FROM alumni_profiles WHERE user_id = @p0", alum.Id));
     }
 }

@@ -42,6 +42,27 @@ public class Site
         return (username, email, "pw-" + username);
     }
 
+    public static readonly byte[] Jpeg = { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3, 0xFF, 0xD9 };
+
+    // Posts the feed's create form (multipart "caption", "UploadedFile"; no file when data is null).
+    public async Task<JsonElement> CreatePost(string caption, string fileName, byte[] data)
+    {
+        var form = new MultipartFormDataContent { { new StringContent(caption), "caption" } };
+        if (data != null) form.Add(new ByteArrayContent(data), "UploadedFile", fileName);
+        var r = await Http.PostAsync("/Home/Create", form);
+        return JsonDocument.Parse(await r.Content.ReadAsStringAsync()).RootElement;
+    }
+
+    // Creates a post through the create form; returns its id, media URL and caption.
+    public async Task<(string Id, string Url, string Caption)> NewPost(string ext = ".jpg")
+    {
+        string caption = Unique("cap");
+        var r = await CreatePost(caption, Unique("f") + ext, Jpeg);
+        Assert.True(r.GetProperty("success").GetBoolean(), r.ToString());
+        string url = r.GetProperty("url").GetString();
+        return (Scalar("SELECT post_id FROM Posts WHERE media_url = @p0", url).ToString(), url, caption);
+    }
+
     public async Task LoginAdmin() => await Post("/Admin/Index", ("username", AdminUser), ("password", AdminPassword));
 
     public static async Task Approve(string username)
