@@ -87,7 +87,7 @@ namespace System.Data.SqlClient
         internal static string Rewrite(string s)
         {
             s = R(s, @"\bdbo\.", "");
-            s = R(s, @"\bGETDATE\(\)", "NOW()");
+            s = R(s, @"\bGETDATE\(\)", "NOW(6)");
             s = R(s, @"\bSYSDATETIME\(\)", "NOW(6)");
             s = R(s, @"\bGETUTCDATE\(\)", "UTC_TIMESTAMP()");
             s = R(s, @"\bNEWID\(\)", "RAND()");

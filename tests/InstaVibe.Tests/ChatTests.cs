@@ -44,7 +44,6 @@ public class ChatTests
     {
         var (a, b) = (await NewUser(), await NewUser());
         await Send(a.Id, b.Id, "first");
-        await Task.Delay(1100); // sent_at holds whole seconds
         await Send(b.Id, a.Id, "second");
         foreach (var (x, y) in new[] { (a.Id, b.Id), (b.Id, a.Id) })
         {

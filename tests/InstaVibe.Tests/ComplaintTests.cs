@@ -152,7 +152,6 @@ public class ComplaintTests
         Assert.Equal("Message required.", Msg(await admin.On("AdminMessage", id, ("message", " "))));
         Assert.True(Ok(await admin.On("AdminMessage", id, ("message", "Which room?"))));
         Assert.Equal($"Admin asked about your complaint #{id}: Which room?", Notice(st.Id));
-        await Task.Delay(1100); // created_at holds whole seconds
         await st.C.On("Reply", id, ("message", "Lab 3"));
         Assert.Equal(new[] { "Admin: Which room?", "Student: Lab 3" }, (await admin.Json("/Complaint/GetThread?complaintId=" + id)).EnumerateArray().Select(m => Get(m, "sender") + ": " + Get(m, "message")));
 
@@ -174,7 +173,6 @@ public class ComplaintTests
 
         await admin.On("UpdateStatus", id, ("status", "In Progress"));
         await ToAdmin("Checking");
-        await Task.Delay(1100);
         await ToAdmin("Fixed");
         Assert.Equal(2, await Unread());
         var mine = (await st.C.Json("/Complaint/GetMyUpdates")).EnumerateArray().Single();

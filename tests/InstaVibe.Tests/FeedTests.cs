@@ -22,7 +22,6 @@ public class FeedTests
         var (sName, _) = await student.SignedInUser();
         var (aName, _) = await alumnus.SignedInUser(DateTime.Now.Year - 6);
         var older = await student.NewPost();
-        await Task.Delay(1100);
         var newer = await alumnus.NewPost(".mp4");
         await student.PostJson("/Home/ToggleLike", ("postId", newer.Id));
 
@@ -67,7 +66,6 @@ public class FeedTests
         var post = await owner.NewPost();
 
         await a.PostJson("/Home/ToggleLike", ("postId", post.Id));
-        await Task.Delay(1100);
         await b.PostJson("/Home/ToggleLike", ("postId", post.Id));
         var likers = await a.GetJson("/Home/GetLikers?postId=" + post.Id);
         Assert.Equal(2, likers.GetProperty("totalLikes").GetInt32());
@@ -91,7 +89,6 @@ public class FeedTests
         var (otherName, otherId) = await other.SignedInUser();
         var post = await owner.NewPost();
         await other.PostJson("/Home/PostComment", ("postId", post.Id), ("text", "first"));
-        await Task.Delay(1100);
         await owner.PostJson("/Home/PostComment", ("postId", post.Id), ("text", "second"));
 
         var list = await other.GetJson("/Home/GetComments?postId=" + post.Id);

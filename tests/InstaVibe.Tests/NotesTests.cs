@@ -33,7 +33,6 @@ public class NotesTests
         await site.SignedInUser();
         string older = Site.Unique("old"), newer = Site.Unique("new");
         await Upload(site, "a.pdf", Pdf, older);
-        await Task.Delay(1100); // UploadedAt has whole seconds
         await Upload(site, "b.pdf", Pdf, newer);
         foreach (var page in new[] { "/Notes/AllNotes", "/Notes/SmartNotes" })
         {
