@@ -135,9 +135,9 @@ public class ChatTests
         var (a, b) = (await NewUser(), await NewUser());
         using var pb = await Peer.Connect(b.Id);
         var schedule = await ScheduleForm(a.Site, b.Id);
-        // Due at second 12-40: the minutely sweep (rows due within 5 s) leaves it to the job.
+        // Due at second 21-40: the minutely sweep (run up to 15 s late, rows due within 5 s) leaves it to the job.
         var due = DateTime.UtcNow.AddSeconds(7);
-        due = due.AddSeconds(due.Second < 12 ? 12 - due.Second : due.Second > 40 ? 72 - due.Second : 0);
+        due = due.AddSeconds(due.Second < 21 ? 21 - due.Second : due.Second > 40 ? 81 - due.Second : 0);
         string text = Site.Unique("scheduled ");
         int id = (await schedule(text, due.ToString("o"))).GetProperty("scheduledId").GetInt32();
 
