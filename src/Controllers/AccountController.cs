@@ -295,12 +295,12 @@ namespace InstaVibe.Controllers
                 int rows = cmd.ExecuteNonQuery();
                 if (rows > 0)
                 {
-                    ViewBag.Message = "Password updated successfully.";
+                    TempData["SuccessMessage"] = "Password updated successfully.";
                   
                 }
                 else
                 {
-                    ViewBag.Message = "Invalid or expired token.";
+                    TempData["ErrorMessage"] = "Invalid or expired token.";
                 }
             }
 

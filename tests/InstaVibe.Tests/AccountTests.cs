@@ -63,7 +63,10 @@ public class AccountTests
 
         Assert.Equal("/", Location(r));
         Assert.True(Online(u.Username));
-        Assert.Contains("<p class=\"navbar-text\">" + u.Username + "</p>", await site.Get("/Account/Login"));
+        Assert.Contains("Welcome, " + u.Username + "!", await site.Get(Location(r)));
+        string login = await site.Get("/Account/Login");
+        Assert.Contains("<p class=\"navbar-text\">" + u.Username + "</p>", login);
+        Assert.DoesNotContain("Welcome", login);
     }
 
     [Fact]
@@ -160,7 +163,8 @@ public class AccountTests
         string token = Regex.Match(page, "name=\"Token\" value=\"([^\"]+)\"").Groups[1].Value;
         Assert.Contains("name=\"Email\" value=\"" + u.Email + "\"", page);
 
-        await site.Post("/Account/ResetPassword", ("Email", u.Email), ("Token", token), ("NewPassword", "new-pw"), ("ConfirmPassword", "new-pw"));
+        Assert.Contains("Password updated successfully.", await site.Post("/Account/ResetPassword",
+            ("Email", u.Email), ("Token", token), ("NewPassword", "new-pw"), ("ConfirmPassword", "new-pw")));
         Assert.Equal("/", Location(await new Site(followRedirects: false).Login(u.Username, "new-pw")));
     }
 
@@ -176,7 +180,8 @@ public class AccountTests
 
         Assert.Contains("Passwords do not match!", await site.Post("/Account/ResetPassword",
             ("Email", u.Email), ("Token", token), ("NewPassword", "a1"), ("ConfirmPassword", "b2")));
-        await site.Post("/Account/ResetPassword", ("Email", u.Email), ("Token", Guid.NewGuid().ToString()), ("NewPassword", "c3"), ("ConfirmPassword", "c3"));
+        Assert.Contains("Invalid or expired token.", await site.Post("/Account/ResetPassword",
+            ("Email", u.Email), ("Token", Guid.NewGuid().ToString()), ("NewPassword", "c3"), ("ConfirmPassword", "c3")));
         Assert.Equal(u.Password, Site.Scalar("SELECT password FROM Users WHERE username = @p0", u.Username));
         Assert.Equal(token, Site.Scalar("SELECT ResetToken FROM Users WHERE username = @p0", u.Username));
     }

@@ -181,6 +181,7 @@ public class AdminTests
         Assert.Contains("id=\"unread\">1<", page);
         Assert.False((await staff.GetJson("/Staff/GetNotifications")).EnumerateArray().Single().GetProperty("is_read").GetBoolean());
 
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await new Site(false).PostForm("/Staff/MarkAllAsRead")).StatusCode);
         Assert.True((await staff.PostForm("/Staff/MarkAllAsRead")).IsSuccessStatusCode);
         Assert.True((await staff.GetJson("/Staff/GetNotifications"))[0].GetProperty("is_read").GetBoolean());
         Assert.Contains("id=\"unread\">0<", await staff.Get("/Staff/Dashboard"));

@@ -29,7 +29,9 @@ public class ChatTests
         await Send(a.Id, b.Id, "hello page");
         string Entry(string page, int id) => Regex.Match(page, $"(?s)data-user=\"{id}\"[^>]*>(.*?)</a>").Groups[1].Value;
 
-        string aOnB = Entry(await b.Site.Get("/Chat/Message"), a.Id);
+        string page = await b.Site.Get("/Chat/Message");
+        Assert.Empty(Regex.Matches(page, "id=\"([^\"]+)\"").GroupBy(m => m.Groups[1].Value).Where(g => g.Count() > 1).Select(g => g.Key)); // the search list's id too
+        string aOnB = Entry(page, a.Id);
         Assert.Contains(a.Name, aOnB);
         Assert.DoesNotContain("hidden", aOnB); // signed in (online) and unread
         Assert.Contains("<span>hello page</span>", await b.Site.Get("/Chat/Message?userId=" + a.Id));

@@ -45,7 +45,7 @@ public class NotesTests
     public async Task CleanUploadIsStoredUnderNewNameListedAndDownloadable()
     {
         var site = new Site();
-        await site.SignedInUser();
+        var (name, id) = await site.SignedInUser();
         string page = await site.Get("/Notes/AllNotes");
         foreach (var field in new[] { "action=\"/Notes/UploadNote\"", "name=\"file\"", "name=\"title\"", "name=\"courseCode\"", "name=\"subject\"", "name=\"semester\"" })
             Assert.Contains(field, page);
@@ -61,6 +61,11 @@ public class NotesTests
         Assert.Matches("^/UploadedNotes/[0-9a-f]{32}\\.pdf$", url);
         Assert.Contains($"href=\"{url}\"", html);
         Assert.Equal(Pdf, await new Site().Http.GetByteArrayAsync(url));
+
+        // the search rows' uploader link, built by the page script, opens the uploader's profile
+        string profile = Regex.Match(html, @"attr\('href', '([^']+)' \+ n\.UploadedBy\)").Groups[1].Value + id;
+        Assert.Contains($"href=\"{profile}\"", html);
+        Assert.Contains("Full " + name, await site.Get(profile));
     }
 
     [Fact]
@@ -91,9 +96,12 @@ public class NotesTests
         Assert.Contains("File type not allowed.", await (await Upload(site, "tool.exe", Pdf, title)).Content.ReadAsStringAsync());
         Assert.Contains("Please select a file.", await (await Upload(site, null, null, title)).Content.ReadAsStringAsync());
 
-        var anonymous = await Upload(new Site(followRedirects: false), "a.pdf", Pdf, title);
+        var visitor = new Site(followRedirects: false);
+        var anonymous = await Upload(visitor, "a.pdf", Pdf, title);
         Assert.Equal(HttpStatusCode.Redirect, anonymous.StatusCode);
         Assert.Equal("/Account/Login", anonymous.Headers.Location.OriginalString);
+        Assert.Contains("You must be logged in to upload notes.", await visitor.Get("/Account/Login"));
+        Assert.DoesNotContain("You must be logged in", await visitor.Get("/Notes/AllNotes"));
         Assert.Equal(0L, Convert.ToInt64(Site.Scalar("SELECT COUNT(*) FROM Notes WHERE Title = @p0", title)));
     }
 
