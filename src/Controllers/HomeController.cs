@@ -159,7 +159,7 @@ namespace InstaVibe.Controllers
                    END AS UserType
             FROM Posts p
             LEFT JOIN users u ON p.user_id = u.user_id
-            WHERE p.IsDeleted = 0
+            WHERE p.IsDeleted = 0 AND p.isAvailable = 1
             ORDER BY p.created_at DESC";
 
                 using (var cmd = new SqlCommand(query, con))

@@ -52,7 +52,7 @@ namespace InstaVibe.Controllers
             
                 user.Posts = new List<PostModel>();
                 string postQuery = @"
-     SELECT p.media_url, p.caption, p.created_at, u.username, u.profile_picture
+     SELECT p.post_id, p.media_url, p.caption, p.created_at, u.username, u.profile_picture
      FROM Posts p
      INNER JOIN users u ON p.user_id = u.user_id
      WHERE p.user_id = @UserId
@@ -66,6 +66,7 @@ namespace InstaVibe.Controllers
                         {
                             PostModel post = new PostModel
                             {
+                                PostId = Convert.ToInt32(reader["post_id"]),
                                 MediaUrl = reader["media_url"].ToString(),
                                 Caption = reader["caption"].ToString(),
                                 PostDate = Convert.ToDateTime(reader["created_at"]),

@@ -103,16 +103,25 @@ public class FeedTests
     public async Task EditHideAndDeleteOwnPost()
     {
         var owner = new Site(); var other = new Site();
-        await owner.SignedInUser(); await other.SignedInUser();
-        var post = await owner.NewPost();
+        var (_, ownerId) = await owner.SignedInUser(); await other.SignedInUser();
+        var post = await owner.NewPost(); var kept = await owner.NewPost();
         string caption = Site.Unique("edited");
         Assert.True((await owner.PostJson("/Home/EditPost", ("postId", post.Id), ("caption", caption))).GetProperty("success").GetBoolean());
         Assert.Contains(caption, Section(await owner.Get("/Home/Index"), post.Id));
 
-        await owner.PostJson("/Home/HidePost", ("postId", post.Id));
-        Assert.Equal(0, Count("SELECT isAvailable FROM Posts WHERE post_id = @p0", post.Id));
+        // Hide is offered on one's own posts; a hidden post leaves the feed for everyone and is unhidden from the own profile
+        Assert.Contains("hidePost", Section(await owner.Get("/Home/Index"), post.Id));
+        Assert.DoesNotContain("hidePost", Section(await other.Get("/Home/Index"), post.Id));
+        Assert.Equal("Post hidden from your feed!", (await owner.PostJson("/Home/HidePost", ("postId", post.Id))).GetProperty("message").GetString());
+        foreach (var feed in new[] { await owner.Get("/Home/Index"), await other.Get("/Home/Index") })
+        {
+            Assert.Equal("", Section(feed, post.Id));
+            Assert.Contains(kept.Caption, Section(feed, kept.Id));
+        }
+        Assert.Contains($"data-id=\"{post.Id}\">Unhide<", await owner.Get("/SelfProfile/Index"));
+        Assert.DoesNotContain(">Unhide<", await other.Get("/PublicProfile/Index/" + ownerId));
         await owner.PostJson("/Home/UnhidePost", ("postId", post.Id));
-        Assert.Equal(1, Count("SELECT isAvailable FROM Posts WHERE post_id = @p0", post.Id));
+        Assert.Contains(caption, Section(await other.Get("/Home/Index"), post.Id));
 
         Assert.Contains("not your post", await other.Post("/Home/DeletePost", ("postId", post.Id)));
         Assert.Equal(1, Count("SELECT COUNT(*) FROM Posts WHERE post_id = @p0", post.Id));
