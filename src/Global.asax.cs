@@ -25,8 +25,8 @@ namespace instavibe
 
             BundleConfig.RegisterBundles(BundleTable.Bundles);
 
-            // SignalR: users are addressed by the userId the client connects with
-            GlobalHost.DependencyResolver.Register(typeof(IUserIdProvider), () => new QueryStringUserIdProvider());
+            // SignalR: users are addressed by the user signed in on the connection's session
+            GlobalHost.DependencyResolver.Register(typeof(IUserIdProvider), () => new SessionUserIdProvider());
             SignalRHost.SignalRHostStartup.Start();
 
             // Hangfire: in-memory storage, a server in this process, and the recurring jobs

@@ -32,9 +32,8 @@ namespace instavibe
         /// </summary>
         public static void SendScheduledMessages()
         {
-            // Any exception ends the loop, so messages after the failing one wait for the next
-            // minutely run. Because the error is only logged here, Hangfire records the run as
-            // succeeded and does not retry it.
+            // Any exception ends the loop; it is logged and rethrown, so Hangfire records the run
+            // as failed and retries it, sending the messages after the failing one too.
             try
             {
                 // Find all messages that are scheduled to be sent and haven't been sent yet
@@ -97,6 +96,7 @@ namespace instavibe
             {
                 // Log the error
                 System.Diagnostics.Debug.WriteLine("❌ Hangfire Error: " + ex.Message);
+                throw;
             }
         }
     }

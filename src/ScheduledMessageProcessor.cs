@@ -42,11 +42,13 @@ public static class ScheduledMessageProcessor
                             // repeated run for the same id adds no duplicate message.
                             if (!reader.Read())
                             {
+                                reader.Close();
                                 tx.Commit();
                                 return;
                             }
                             if (Convert.ToBoolean(reader["is_sent"]))
                             {
+                                reader.Close();
                                 tx.Commit();
                                 return;
                             }
@@ -69,12 +71,13 @@ public static class ScheduledMessageProcessor
                         cmd.ExecuteNonQuery();
                     }
 
-                    // --- 3. Mark scheduled message as sent ---
-                    string updateQuery = "UPDATE ScheduledMessages SET is_sent = 1 WHERE message_id = @id";
+                    // --- 3. Mark scheduled message as sent; a run that another run beat to it returns
+                    // uncommitted, so its copy is rolled back ---
+                    string updateQuery = "UPDATE ScheduledMessages SET is_sent = 1 WHERE message_id = @id AND is_sent = 0";
                     using (SqlCommand cmd = new SqlCommand(updateQuery, conn, tx))
                     {
                         cmd.Parameters.AddWithValue("@id", messageId);
-                        cmd.ExecuteNonQuery();
+                        if (cmd.ExecuteNonQuery() == 0) return;
                     }
 
                     tx.Commit();
@@ -92,9 +95,9 @@ public static class ScheduledMessageProcessor
         }
         catch (Exception ex)
         {
-            // Errors are only logged, so the job ends normally and a failed delivery is not
-            // retried from here.
+            // The error is logged and rethrown, so Hangfire marks the job failed and retries it.
             System.Diagnostics.Debug.WriteLine("Error sending scheduled message: " + ex.Message);
+            throw;
         }
     }
 }

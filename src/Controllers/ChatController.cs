@@ -136,6 +136,8 @@ namespace InstaVibe.Controllers
         public JsonResult GetMessages(int senderId, int receiverId)
         {
             List<object> messages = new List<object>();
+            if (Session["UserId"] == null || (Convert.ToInt32(Session["UserId"]) != senderId && Convert.ToInt32(Session["UserId"]) != receiverId))
+                return Json(new { success = false, message = "Not authenticated." }, JsonRequestBehavior.AllowGet);
 
             using (SqlConnection conn = new SqlConnection(connectionString))
             {
@@ -173,6 +175,9 @@ namespace InstaVibe.Controllers
         {
             try
             {
+                if (Session["UserId"] == null || Convert.ToInt32(Session["UserId"]) != senderId)
+                    return Json(new { success = false, message = "Not authenticated." });
+
                 DateTime sentAt = DateTime.Now;
 
                 using (SqlConnection conn = new SqlConnection(connectionString))
@@ -206,6 +211,9 @@ namespace InstaVibe.Controllers
         [HttpPost]
         public JsonResult SendMedia(int senderId, int receiverId, HttpPostedFileBase uploadedFile)
         {
+            if (Session["UserId"] == null || Convert.ToInt32(Session["UserId"]) != senderId)
+                return Json(new { success = false, message = "Not authenticated." });
+
             if (uploadedFile == null || uploadedFile.ContentLength == 0)
                 return Json(new { success = false, message = "No file selected." });
 
@@ -267,6 +275,8 @@ namespace InstaVibe.Controllers
         public JsonResult GetUnreadStatuses(int currentUserId)
         {
             var unreadList = new List<object>();
+            if (Session["UserId"] == null || Convert.ToInt32(Session["UserId"]) != currentUserId)
+                return Json(new { success = false, message = "Not authenticated." }, JsonRequestBehavior.AllowGet);
 
             using (SqlConnection conn = new SqlConnection(connectionString))
             {
@@ -325,6 +335,8 @@ namespace InstaVibe.Controllers
         public JsonResult DeleteOldMessages()
         {
             int affectedRows = 0;
+            if (Session["UserId"] == null)
+                return Json(new { success = false, message = "Not authenticated." });
 
             using (SqlConnection conn = new SqlConnection(connectionString))
             {
@@ -476,6 +488,7 @@ namespace InstaVibe.Controllers
                             {
                                 if (!r.Read())
                                 {
+                                    r.Close();
                                     tx.Commit();
                                     return;
                                 }
@@ -483,6 +496,7 @@ namespace InstaVibe.Controllers
                                 alreadySent = Convert.ToBoolean(r["is_sent"]);
                                 if (alreadySent)
                                 {
+                                    r.Close();
                                     tx.Commit();
                                     return;
                                 }
@@ -519,6 +533,7 @@ namespace InstaVibe.Controllers
             }
             catch (Exception)
             {
+                throw;
             }
         }
 

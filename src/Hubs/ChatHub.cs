@@ -2,6 +2,7 @@ using Microsoft.AspNet.SignalR;
 using Microsoft.AspNet.SignalR.Hubs;
 using System;
 using System.Collections.Concurrent;
+using System.Linq;
 using System.Data.SqlClient;
 using System.Threading.Tasks;
 using System.Configuration;
@@ -10,11 +11,20 @@ namespace InstaVibe.Hubs
 {
     public class ChatHub : Hub
     {
-        private static readonly ConcurrentDictionary<int, string> UserConnections = new ConcurrentDictionary<int, string>();
+        // Each open connection (a chat tab) and the user it belongs to
+        private static readonly ConcurrentDictionary<string, int> UserConnections = new ConcurrentDictionary<string, int>();
         private static readonly string connectionString = ConfigurationManager.ConnectionStrings["InstaVibe"].ConnectionString;
+
+        // The user signed in on the page session this connection was opened from
+        private string SignedInUserId => Context.Request.GetHttpContext()?.Session?["UserId"]?.ToString();
 
         public void SendMessage(int senderId, int receiverId, string messageText)
         {
+            if (senderId.ToString() != SignedInUserId)
+            {
+                Clients.Caller.messageError("Not authenticated.");
+                return;
+            }
             try
             {
                 // Save message to database
@@ -32,10 +42,10 @@ namespace InstaVibe.Hubs
                     cmd.ExecuteNonQuery();
                 }
 
-                // Send message to receiver if they're online
-                if (UserConnections.TryGetValue(receiverId, out string receiverConnectionId))
+                // Send message to receiver if they're online, in each of their tabs
+                if (UserConnections.Values.Contains(receiverId))
                 {
-                    Clients.Client(receiverConnectionId).receiveMessage(new
+                    Clients.User(receiverId.ToString()).receiveMessage(new
                     {
                         sender_id = senderId,
                         receiver_id = receiverId,
@@ -45,9 +55,9 @@ namespace InstaVibe.Hubs
                 }
 
                 // Send message back to sender
-                if (UserConnections.TryGetValue(senderId, out string senderConnectionId))
+                if (UserConnections.Values.Contains(senderId))
                 {
-                    Clients.Client(senderConnectionId).receiveMessage(new
+                    Clients.User(senderId.ToString()).receiveMessage(new
                     {
                         sender_id = senderId,
                         receiver_id = receiverId,
@@ -64,7 +74,8 @@ namespace InstaVibe.Hubs
 
         public void JoinChat(int userId)
         {
-            UserConnections[userId] = Context.ConnectionId;
+            if (userId.ToString() != SignedInUserId) return;
+            UserConnections[Context.ConnectionId] = userId;
             
             // Update user online status
             UpdateUserOnlineStatus(userId, true);
@@ -76,9 +87,9 @@ namespace InstaVibe.Hubs
         public override Task OnConnected()
         {
             string userId = Context.QueryString["userId"];
-            if (!string.IsNullOrEmpty(userId) && int.TryParse(userId, out int uid))
+            if (!string.IsNullOrEmpty(userId) && int.TryParse(userId, out int uid) && userId == SignedInUserId)
             {
-                UserConnections[uid] = Context.ConnectionId;
+                UserConnections[Context.ConnectionId] = uid;
                 UpdateUserOnlineStatus(uid, true);
                 Clients.All.userStatusChanged(uid, true);
             }
@@ -87,22 +98,18 @@ namespace InstaVibe.Hubs
 
         public override Task OnDisconnected(bool stopCalled)
         {
-            // Find and remove the disconnected user
-            foreach (var kvp in UserConnections)
+            // Remove the disconnected connection; its user goes offline with their last one
+            if (UserConnections.TryRemove(Context.ConnectionId, out int userId) && !UserConnections.Values.Contains(userId))
             {
-                if (kvp.Value == Context.ConnectionId)
-                {
-                    UserConnections.TryRemove(kvp.Key, out _);
-                    UpdateUserOnlineStatus(kvp.Key, false);
-                    Clients.All.userStatusChanged(kvp.Key, false);
-                    break;
-                }
+                UpdateUserOnlineStatus(userId, false);
+                Clients.All.userStatusChanged(userId, false);
             }
             return base.OnDisconnected(stopCalled);
         }
 
         public void MarkMessagesAsRead(int senderId, int receiverId)
         {
+            if (receiverId.ToString() != SignedInUserId) return;
             try
             {
                 using (SqlConnection db = new SqlConnection(connectionString))
@@ -116,9 +123,9 @@ namespace InstaVibe.Hubs
                 }
 
                 // Notify sender that their messages were read
-                if (UserConnections.TryGetValue(senderId, out string connectionId))
+                if (UserConnections.Values.Contains(senderId))
                 {
-                    Clients.Client(connectionId).messagesMarkedAsRead(receiverId);
+                    Clients.User(senderId.ToString()).messagesMarkedAsRead(receiverId);
                 }
             }
             catch (Exception ex)

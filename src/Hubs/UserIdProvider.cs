@@ -2,12 +2,12 @@ using Microsoft.AspNet.SignalR;
 
 namespace InstaVibe.Hubs
 {
-    // Clients.User(id) addresses the connections opened with ?userId=id (the value ChatHub.OnConnected reads).
-    public class QueryStringUserIdProvider : IUserIdProvider
+    // Clients.User(id) and ChatHub address a connection by the user signed in on the page session it was opened from.
+    public class SessionUserIdProvider : IUserIdProvider
     {
         public string GetUserId(IRequest request)
         {
-            return request.QueryString["userId"];
+            return request.GetHttpContext()?.Session?["UserId"]?.ToString();
         }
     }
 }

@@ -1,16 +1,28 @@
 // Stand-in for Microsoft.Owin.Host.SystemWeb + Microsoft.AspNet.SignalR.SystemWeb (app.MapSignalR()), not served on NuGet here:
 // a System.Web handler for signalr/* that runs SignalR's HubDispatcher on an OWIN environment built from HttpContext,
 // and SignalRHostStartup.Start(), which does at application start what MapSignalR does for the hub host.
+// The handler reads the session (read-only, so a held poll locks nothing) and hands the request's HttpContextBase on
+// under "System.Web.HttpContextBase", where IRequest.GetHttpContext() finds it: hubs see who is signed in.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
+using System.Web.SessionState;
 using Microsoft.AspNet.SignalR;
 using Microsoft.AspNet.SignalR.Hosting;
 using Microsoft.AspNet.SignalR.Hubs;
 using Microsoft.AspNet.SignalR.Infrastructure;
+
+namespace Microsoft.AspNet.SignalR
+{
+    public static class RequestExtensions
+    {
+        public static HttpContextBase GetHttpContext(this IRequest request) =>
+            request.Environment.TryGetValue("System.Web.HttpContextBase", out object context) ? (HttpContextBase)context : null;
+    }
+}
 
 namespace SignalRHost
 {
@@ -27,7 +39,7 @@ namespace SignalRHost
         }
     }
 
-    public class SignalRHandler : HttpTaskAsyncHandler
+    public class SignalRHandler : HttpTaskAsyncHandler, IReadOnlySessionState
     {
         private static readonly HubConfiguration Config = new HubConfiguration();
 
@@ -58,6 +70,7 @@ namespace SignalRHost
                 ["server.User"] = context.User,
                 ["server.RemoteIpAddress"] = request.UserHostAddress,
                 ["server.DisableResponseBuffering"] = new Action(() => response.BufferOutput = false),
+                ["System.Web.HttpContextBase"] = new HttpContextWrapper(context),
             };
             var body = new ResponseBody(response, env);
             env["owin.ResponseBody"] = body;

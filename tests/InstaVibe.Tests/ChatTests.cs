@@ -12,13 +12,13 @@ public class ChatTests
         return (site, (await site.SignedInUser(fullName: name)).Id, name);
     }
 
-    internal static async Task<JsonElement[]> Messages(int a, int b) =>
-        (await new Site().GetJson($"/Chat/GetMessages?senderId={a}&receiverId={b}")).EnumerateArray().ToArray();
+    internal static async Task<JsonElement[]> Messages(Site site, int a, int b) =>
+        (await site.GetJson($"/Chat/GetMessages?senderId={a}&receiverId={b}")).EnumerateArray().ToArray();
 
     internal static string[] Texts(JsonElement[] list, string name = "Text") => list.Select(m => m.GetProperty(name).ToString()).ToArray();
 
-    static Task Send(int from, int to, string text) =>
-        new Site().PostJson("/Chat/SendMessage", ("senderId", from + ""), ("receiverId", to + ""), ("messageText", text));
+    static Task<JsonElement> Send((Site Site, int Id, string Name) from, int to, string text) =>
+        from.Site.PostJson("/Chat/SendMessage", ("senderId", from.Id + ""), ("receiverId", to + ""), ("messageText", text));
 
     static int Online(int id) => Convert.ToInt32(Site.Scalar("SELECT is_online FROM Users WHERE user_id = @p0", id));
 
@@ -26,7 +26,7 @@ public class ChatTests
     public async Task ChatPageListsUsersWithMarksAndShowsConversation()
     {
         var (a, b) = (await NewUser(), await NewUser());
-        await Send(a.Id, b.Id, "hello page");
+        await Send(a, b.Id, "hello page");
         string Entry(string page, int id) => Regex.Match(page, $"(?s)data-user=\"{id}\"[^>]*>(.*?)</a>").Groups[1].Value;
 
         string page = await b.Site.Get("/Chat/Message");
@@ -45,11 +45,11 @@ public class ChatTests
     public async Task AjaxActionsReadMessagesUnreadOnlineSearchAndDeleteOld()
     {
         var (a, b) = (await NewUser(), await NewUser());
-        await Send(a.Id, b.Id, "first");
-        await Send(b.Id, a.Id, "second");
+        await Send(a, b.Id, "first");
+        await Send(b, a.Id, "second");
         foreach (var (x, y) in new[] { (a.Id, b.Id), (b.Id, a.Id) })
         {
-            var list = await Messages(x, y);
+            var list = await Messages(a.Site, x, y);
             Assert.Equal(new[] { "first", "second" }, Texts(list));
             Assert.Equal(new[] { a.Id + "", b.Id + "" }, Texts(list, "SenderId"));
         }
@@ -67,17 +67,30 @@ public class ChatTests
 
         Site.Scalar("UPDATE Messages SET sent_at = NOW() - INTERVAL 25 HOUR WHERE sender_id = @p0", a.Id);
         Assert.True((await a.Site.PostJson("/Chat/DeleteOldMessages")).GetProperty("deletedCount").GetInt32() >= 1);
-        Assert.Equal(new[] { "second" }, Texts(await Messages(a.Id, b.Id)));
+        Assert.Equal(new[] { "second" }, Texts(await Messages(a.Site, a.Id, b.Id)));
+    }
+
+    [Fact]
+    public async Task ChatActionsRefuseIdsOfOtherUsers()
+    {
+        var (a, b, c) = (await NewUser(), await NewUser(), await NewUser());
+        await Send(a, b.Id, "private");
+        Site.Scalar("UPDATE Messages SET sent_at = NOW() - INTERVAL 25 HOUR WHERE sender_id = @p0", a.Id);
+        Assert.Equal("Not authenticated.", (await c.Site.GetJson($"/Chat/GetMessages?senderId={a.Id}&receiverId={b.Id}")).Msg());
+        Assert.Equal("Not authenticated.", (await c.Site.GetJson("/Chat/GetUnreadStatuses?currentUserId=" + b.Id)).Msg());
+        Assert.Equal("Not authenticated.", (await Send((c.Site, a.Id, a.Name), b.Id, "forged")).Msg());
+        Assert.Equal("Not authenticated.", await SendMedia(c.Site, a.Id, b.Id, "photo.png", Site.Jpeg));
+        Assert.Equal("Not authenticated.", (await new Site().PostJson("/Chat/DeleteOldMessages")).Msg());
+        Assert.Equal(new[] { "private" }, Texts(await Messages(b.Site, b.Id, a.Id)));
     }
 
     [Fact]
     public async Task HubDeliversLiveStoresMarksReadAndTracksPresence()
     {
         var (a, b) = (await NewUser(), await NewUser());
-        await a.Site.Get("/Account/Logout");
-        Assert.Equal(0, Online(a.Id));
-        using var pb = await Peer.Connect(b.Id);
-        var pa = await Peer.Connect(a.Id);
+        Site.Scalar("UPDATE Users SET is_online = 0 WHERE user_id = @p0", a.Id);
+        using var pb = await Peer.Connect(b);
+        var pa = await Peer.Connect(a);
         await pb.Wait($"userStatusChanged {a.Id} true");
         Assert.Equal(1, Online(a.Id));
 
@@ -85,7 +98,7 @@ public class ChatTests
         await pa.Hub.Invoke("SendMessage", a.Id, b.Id, text);
         await pb.Wait($"receiveMessage {{\"sender_id\":{a.Id},\"receiver_id\":{b.Id},\"message_text\":\"{text}\"");
         await pa.Wait(text);
-        Assert.Equal(new[] { a.Id + "" }, Texts(await Messages(a.Id, b.Id), "SenderId"));
+        Assert.Equal(new[] { a.Id + "" }, Texts(await Messages(a.Site, a.Id, b.Id), "SenderId"));
 
         await pb.Hub.Invoke("MarkMessagesAsRead", a.Id, b.Id);
         await pa.Wait($"messagesMarkedAsRead {b.Id}");
@@ -96,6 +109,27 @@ public class ChatTests
         pa.Dispose();
         await pb.Wait($"userStatusChanged {a.Id} false");
         Assert.Equal(0, Online(a.Id));
+    }
+
+    [Fact]
+    public async Task HubActsOnlyAsTheSignedInUserAndReachesEachOfTheirTabs()
+    {
+        var (a, b, c) = (await NewUser(), await NewUser(), await NewUser());
+        await b.Site.Get("/Account/Logout");
+        using var pa = await Peer.Connect(a);
+        using var forged = await Peer.Connect((a.Site, b.Id, b.Name));
+        await forged.Hub.Invoke("JoinChat", b.Id);
+        await forged.Hub.Invoke("SendMessage", b.Id, a.Id, "as b");
+        await forged.Wait("messageError \"Not authenticated.\"");
+        Assert.Equal(0, Online(b.Id));
+        Assert.Empty(await Messages(a.Site, a.Id, b.Id));
+
+        using var older = await Peer.Connect(c);
+        (await Peer.Connect(c)).Dispose();
+        string text = Site.Unique("tab ");
+        await pa.Hub.Invoke("SendMessage", a.Id, c.Id, text);
+        await older.Wait(text);
+        Assert.Equal(1, Online(c.Id));
     }
 
     static async Task<string> SendMedia(Site site, int from, int to, string fileName, byte[] bytes)
@@ -110,15 +144,15 @@ public class ChatTests
     public async Task SendMediaStoresTheFileAndPushesItToBoth()
     {
         var (a, b) = (await NewUser(), await NewUser());
-        using var pa = await Peer.Connect(a.Id);
-        using var pb = await Peer.Connect(b.Id);
+        using var pa = await Peer.Connect(a);
+        using var pb = await Peer.Connect(b);
         byte[] bytes = Guid.NewGuid().ToByteArray();
         string url = await SendMedia(a.Site, a.Id, b.Id, "photo.PNG", bytes);
         Assert.Matches("^/UserUploads/.+\\.png$", url);
         await pa.Wait($"sendMediaMessage {a.Id} {b.Id} \"{url}\"");
         await pb.Wait($"sendMediaMessage {a.Id} {b.Id} \"{url}\"");
         Assert.Equal(bytes, await b.Site.Http.GetByteArrayAsync(url));
-        Assert.Equal(new[] { url }, Texts(await Messages(b.Id, a.Id), "MediaUrl"));
+        Assert.Equal(new[] { url }, Texts(await Messages(b.Site, b.Id, a.Id), "MediaUrl"));
 
         Assert.Equal("File type not supported.", await SendMedia(a.Site, a.Id, b.Id, "run.exe", bytes));
         Assert.Equal("No file selected.", await SendMedia(a.Site, a.Id, b.Id, null, null));
@@ -135,7 +169,7 @@ public class ChatTests
     public async Task ScheduledMessageIsDeliveredOnceFromItsSenderAndLive()
     {
         var (a, b) = (await NewUser(), await NewUser());
-        using var pb = await Peer.Connect(b.Id);
+        using var pb = await Peer.Connect(b);
         var schedule = await ScheduleForm(a.Site, b.Id);
         // Due at second 21-40: the minutely sweep (run up to 15 s late, rows due within 5 s) leaves it to the job.
         var due = DateTime.UtcNow.AddSeconds(7);
@@ -144,7 +178,7 @@ public class ChatTests
         int id = (await schedule(text, due.ToString("o"))).GetProperty("scheduledId").GetInt32();
 
         await pb.Wait($"receiveMessage {{\"senderId\":{a.Id},\"messageText\":\"{text}\"", 1, (int)(due - DateTime.UtcNow).TotalSeconds + 30);
-        var list = await Messages(b.Id, a.Id);
+        var list = await Messages(b.Site, b.Id, a.Id);
         Assert.Equal(new[] { text, a.Id + "" }, Texts(list).Concat(Texts(list, "SenderId")));
         Assert.Equal(text, Site.Scalar("SELECT message_text FROM ScheduledMessages WHERE message_id = @p0 AND sender_id = @p1 AND is_sent = 1", id, a.Id));
     }
@@ -199,26 +233,26 @@ public class ChatSweepTests
         var inserted = DateTime.Now.AddSeconds(-1);
         Site.Scalar("INSERT INTO ScheduledMessages (sender_id, receiver_id, message_text, scheduled_time) VALUES (@p0, @p1, @p2, UTC_TIMESTAMP())", a.Id, b.Id, text);
         JsonElement[] list;
-        for (var end = inserted.AddSeconds(90); (list = await ChatTests.Messages(b.Id, a.Id)).Length == 0 && DateTime.Now < end;) await Task.Delay(1000);
+        for (var end = inserted.AddSeconds(90); (list = await ChatTests.Messages(b.Site, b.Id, a.Id)).Length == 0 && DateTime.Now < end;) await Task.Delay(1000);
         Assert.Equal(new[] { text, a.Id + "" }, ChatTests.Texts(list).Concat(ChatTests.Texts(list, "SenderId")));
         Assert.InRange(DateTime.Parse(list[0].GetProperty("SentAt").GetString()), inserted, DateTime.Now);
     }
 }
 
-// A user's chat tab: a hub connection with ?userId=N recording what the hub pushes.
+// A user's chat tab: a hub connection on the user's session with ?userId=N, recording what the hub pushes.
 class Peer : IDisposable
 {
     public readonly HubConnection Conn;
     public readonly IHubProxy Hub;
     readonly List<string> events = new();
 
-    public static async Task<Peer> Connect(int userId) { var peer = new Peer(userId); await peer.Conn.Start(); return peer; }
+    public static async Task<Peer> Connect((Site Site, int Id, string Name) user) { var peer = new Peer(user.Site, user.Id); await peer.Conn.Start(); return peer; }
 
-    Peer(int userId)
+    Peer(Site site, int userId)
     {
-        Conn = new HubConnection(Site.Url, "userId=" + userId);
+        Conn = new HubConnection(Site.Url, "userId=" + userId) { CookieContainer = site.Cookies };
         Hub = Conn.CreateHubProxy("ChatHub");
-        foreach (var name in "receiveMessage userStatusChanged messagesMarkedAsRead sendMediaMessage".Split())
+        foreach (var name in "receiveMessage userStatusChanged messagesMarkedAsRead sendMediaMessage messageError".Split())
             Hub.Subscribe(name).Received += args => { lock (events) events.Add(name + " " + string.Join(" ", args.Select(x => x.ToString(Newtonsoft.Json.Formatting.None)))); };
     }
 

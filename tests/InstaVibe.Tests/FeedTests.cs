@@ -168,7 +168,7 @@ public class FeedTests
         Assert.Equal("/Content/images/default.jpg", byUser.GetProperty("profilePicture").GetString());
 
         Assert.Equal(0, (await s.GetJson("/Home/GetNewMessageCount")).GetProperty("count").GetInt32());
-        await s.Post("/Chat/SendMessage", ("senderId", Site.UserId(made[0].Username).ToString()), ("receiverId", meId.ToString()), ("messageText", "hi"));
+        Site.Scalar("INSERT INTO Messages (sender_id, receiver_id, message_text) VALUES (@p0, @p1, 'hi')", Site.UserId(made[0].Username), meId);
         Assert.Equal(1, (await s.GetJson("/Home/GetNewMessageCount")).GetProperty("count").GetInt32());
     }
 

@@ -9,10 +9,11 @@ public class Site
     public const string Url = "http://127.0.0.1:8080";
     public const string AdminUser = "admin", AdminPassword = "admin123";
     public readonly HttpClient Http;
+    public readonly CookieContainer Cookies = new();
 
     public Site(bool followRedirects = true)
     {
-        Http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = followRedirects })
+        Http = new HttpClient(new HttpClientHandler { CookieContainer = Cookies, AllowAutoRedirect = followRedirects })
         { BaseAddress = new Uri(Url), Timeout = TimeSpan.FromSeconds(120) };
     }
 
