@@ -88,7 +88,7 @@ namespace InstaVibe.Controllers
 
                     // ✅ 4. Save file
                     int userId = Convert.ToInt32(Session["UserId"]);
-                    fileName = Path.GetFileName(file.FileName);
+                    fileName = Guid.NewGuid().ToString() + ext;
 
                     string folderPath = Server.MapPath("~/UserUploads");
                     if (!Directory.Exists(folderPath))
@@ -274,14 +274,16 @@ namespace InstaVibe.Controllers
             {
                 using (SqlConnection conn = new SqlConnection(connectionString))
                 {
-                    string query = "UPDATE Posts SET caption = @Caption WHERE post_id = @PostId";
+                    string query = "UPDATE Posts SET caption = @Caption WHERE post_id = @PostId AND user_id = @UserId";
                     SqlCommand cmd = new SqlCommand(query, conn);
 
                     cmd.Parameters.AddWithValue("@PostId", postId);
                     cmd.Parameters.AddWithValue("@Caption", caption);
+                    cmd.Parameters.AddWithValue("@UserId", Convert.ToInt32(Session["UserId"]));
 
                     conn.Open();
-                    cmd.ExecuteNonQuery();
+                    if (cmd.ExecuteNonQuery() == 0)
+                        return Json(new { success = false, message = "Either post not found or not your post." });
 
                     return Json(new { success = true, message = "Post updated successfully." });
                 }
@@ -297,6 +299,9 @@ namespace InstaVibe.Controllers
         {
             try
             {
+                if (Session["UserId"] == null)
+                    return Json(new { success = false, message = "Session expired. Please login again." });
+
                 using (SqlConnection conn = new SqlConnection(connectionString))
                 {
                     string query = "INSERT INTO Reports (post_id, reason, reported_at) VALUES (@postId, @reason, GETDATE())";
@@ -324,10 +329,11 @@ namespace InstaVibe.Controllers
                 using (SqlConnection conn = new SqlConnection(connectionString))
                 {
                     // ✅ matching actual column name
-                    string query = "UPDATE Posts SET isAvailable = 0 WHERE post_id = @PostId";
+                    string query = "UPDATE Posts SET isAvailable = 0 WHERE post_id = @PostId AND user_id = @UserId";
                     SqlCommand cmd = new SqlCommand(query, conn);
 
                     cmd.Parameters.AddWithValue("@PostId", postId);
+                    cmd.Parameters.AddWithValue("@UserId", Convert.ToInt32(Session["UserId"]));
 
                     conn.Open();
                     int rows = cmd.ExecuteNonQuery();
@@ -339,7 +345,7 @@ namespace InstaVibe.Controllers
                     }
                     else
                     {
-                        return Json(new { success = false, message = "No rows updated. Wrong post ID?" });
+                        return Json(new { success = false, message = "Either post not found or not your post." });
                     }
                 }
             }
@@ -358,12 +364,14 @@ namespace InstaVibe.Controllers
             {
                 using (SqlConnection conn = new SqlConnection(connectionString))
                 {
-                    string query = "UPDATE Posts SET isAvailable = 1 WHERE post_id = @PostId";
+                    string query = "UPDATE Posts SET isAvailable = 1 WHERE post_id = @PostId AND user_id = @UserId";
                     SqlCommand cmd = new SqlCommand(query, conn);
                     cmd.Parameters.AddWithValue("@PostId", postId);
+                    cmd.Parameters.AddWithValue("@UserId", Convert.ToInt32(Session["UserId"]));
 
                     conn.Open();
-                    cmd.ExecuteNonQuery();
+                    if (cmd.ExecuteNonQuery() == 0)
+                        return Json(new { success = false, message = "Either post not found or not your post." });
                 }
 
                 return Json(new { success = true });
@@ -377,6 +385,8 @@ namespace InstaVibe.Controllers
         [HttpPost]
         public JsonResult ToggleLike(int postId)
         {
+            if (Session["UserId"] == null)
+                return Json(new { success = false, message = "Session expired. Please login again." });
             int userId = (int)Session["UserId"];
             bool newLike = false;
 
@@ -590,6 +600,8 @@ namespace InstaVibe.Controllers
         [HttpPost]
         public JsonResult PostComment(int postId, string text)
         {
+            if (Session["UserId"] == null)
+                return Json(new { success = false, message = "Session expired. Please login again." });
             int userId = Convert.ToInt32(Session["UserId"]);
             using (SqlConnection conn = new SqlConnection(connectionString))
             {
@@ -607,7 +619,8 @@ namespace InstaVibe.Controllers
                 using (SqlCommand ownerCmd = new SqlCommand(ownerQ, conn))
                 {
                     ownerCmd.Parameters.AddWithValue("@pid", postId);
-                    int postOwnerId = (int)ownerCmd.ExecuteScalar();
+                    object postOwner = ownerCmd.ExecuteScalar();
+                    int postOwnerId = postOwner == null ? userId : (int)postOwner;
 
                     if(postOwnerId != userId)
                     {

@@ -13,6 +13,8 @@ namespace InstaVibe.Controllers
         {
             try
             {
+                if (Session["UserId"] == null)
+                    return Json(new { success = false, removed = false, message = "Session expired. Please login again." });
                 int reporterId = Convert.ToInt32(Session["UserId"]);
                 int reportedUserId = DatabaseHelper.GetUserIdFromPost(postId);
 

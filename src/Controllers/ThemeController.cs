@@ -13,6 +13,8 @@ namespace InstaVibe.Controllers
         [HttpPost]
         public ActionResult SaveUserTheme(string fontSize, int? primaryHue)
         {
+            if (Session["UserId"] == null)
+                return Json(new { success = false });
             int userId = Convert.ToInt32(Session["UserId"]);
             using (SqlConnection con = new SqlConnection(conStr))
             {

@@ -43,6 +43,11 @@ public class FeedTests
         Assert.Contains(post.Caption, Section(await s.Get("/Home/Index"), post.Id));
         Assert.Equal(Site.Jpeg, await s.Http.GetByteArrayAsync(post.Url));
         await s.NewPost(".mov");
+        var other = new Site(); await other.SignedInUser();
+        string sameName = Site.Unique("f") + ".jpg";
+        string first = (await s.CreatePost("x", sameName, Site.Jpeg)).GetProperty("url").GetString();
+        await other.CreatePost("y", sameName, new byte[] { 1, 2, 3 });
+        Assert.Equal(Site.Jpeg, await s.Http.GetByteArrayAsync(first));
 
         async Task Refused(Site site, string file, byte[] data, string message)
         {
@@ -106,6 +111,8 @@ public class FeedTests
         var (_, ownerId) = await owner.SignedInUser(); await other.SignedInUser();
         var post = await owner.NewPost(); var kept = await owner.NewPost();
         string caption = Site.Unique("edited");
+        foreach (var action in new[] { "EditPost", "HidePost" })
+            Assert.False((await other.PostJson("/Home/" + action, ("postId", post.Id), ("caption", "x"))).GetProperty("success").GetBoolean());
         Assert.True((await owner.PostJson("/Home/EditPost", ("postId", post.Id), ("caption", caption))).GetProperty("success").GetBoolean());
         Assert.Contains(caption, Section(await owner.Get("/Home/Index"), post.Id));
 
@@ -113,6 +120,7 @@ public class FeedTests
         Assert.Contains("hidePost", Section(await owner.Get("/Home/Index"), post.Id));
         Assert.DoesNotContain("hidePost", Section(await other.Get("/Home/Index"), post.Id));
         Assert.Equal("Post hidden from your feed!", (await owner.PostJson("/Home/HidePost", ("postId", post.Id))).GetProperty("message").GetString());
+        Assert.False((await other.PostJson("/Home/UnhidePost", ("postId", post.Id))).GetProperty("success").GetBoolean());
         foreach (var feed in new[] { await owner.Get("/Home/Index"), await other.Get("/Home/Index") })
         {
             Assert.Equal("", Section(feed, post.Id));
@@ -139,6 +147,9 @@ public class FeedTests
         var ids = await Task.WhenAll(reporters.Select(async r => (await r.SignedInUser()).Id));
 
         string reason = Site.Unique("spam");
+        foreach (var action in new[] { "/Home/ReportPost", "/Report/SubmitReport", "/Home/ToggleLike", "/Home/PostComment" })
+            Assert.False((await new Site().PostJson(action, ("postId", post.Id), ("reason", reason), ("text", "x"))).GetProperty("success").GetBoolean());
+        Assert.Equal(0, Count("SELECT COUNT(*) FROM Reports WHERE post_id = @p0", post.Id) + Count("SELECT COUNT(*) FROM Comments WHERE post_id = @p0", post.Id));
         Assert.True((await reporters[0].PostJson("/Home/ReportPost", ("postId", post.Id), ("reason", reason))).GetProperty("success").GetBoolean());
         Assert.Equal(1, Count("SELECT COUNT(*) FROM Reports WHERE post_id = @p0 AND reason = @p1", post.Id, reason));
 
