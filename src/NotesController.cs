@@ -114,10 +114,10 @@ public class NotesController : Controller
                 VALUES (@Title, @CourseCode, @Subject, @Semester, @FilePath, @UploadedBy, GETDATE());
             ", conn))
             {
-                cmd.Parameters.AddWithValue("@Title", title);
-                cmd.Parameters.AddWithValue("@CourseCode", courseCode);
-                cmd.Parameters.AddWithValue("@Subject", subject);
-                cmd.Parameters.AddWithValue("@Semester", semester);
+                cmd.Parameters.AddWithValue("@Title", title ?? (object)DBNull.Value);
+                cmd.Parameters.AddWithValue("@CourseCode", courseCode ?? (object)DBNull.Value);
+                cmd.Parameters.AddWithValue("@Subject", subject ?? (object)DBNull.Value);
+                cmd.Parameters.AddWithValue("@Semester", semester ?? (object)DBNull.Value);
                 cmd.Parameters.AddWithValue("@FilePath", publicUrl);
                 cmd.Parameters.AddWithValue("@UploadedBy", userId);
                 conn.Open();

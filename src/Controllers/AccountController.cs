@@ -4,6 +4,7 @@ using System.Linq;
 using System.Web;
 using System.Web.UI;
 using System.Web.Mvc;
+using System.Web.Helpers;
 using InstaVibe.Models;
 using System.Configuration;
 using MimeKit;
@@ -43,7 +44,7 @@ namespace InstaVibe.Controllers
                 // Calls Database Helper Object to get a user's info based on whether loginInput is email or username
                 User user = db.GetUserByEmailOrUsername(model.LoginInput);
                 // If user exists and password is correct
-                if (user != null && user.Password == model.Password)
+                if (user != null && Crypto.VerifyHashedPassword(user.Password, model.Password ?? ""))
                 {
                     if (!user.IsApproved)
                     {
@@ -68,19 +69,18 @@ namespace InstaVibe.Controllers
                 // ❷ STAFF LOGIN TRIAL (ONLY IF USER LOGIN FAILS)
                 using (SqlConnection con = new SqlConnection(connectionString))
                 {
-                    string sql = @"SELECT staff_id, username, assigned_roles
+                    string sql = @"SELECT staff_id, username, assigned_roles, password
                                           FROM Staffs
-                                          WHERE (username=@input OR email=@input) AND password=@pass";
+                                          WHERE (username=@input OR email=@input)";
 
                     using (SqlCommand cmd = new SqlCommand(sql, con))
                     {
                         cmd.Parameters.AddWithValue("@input", model.LoginInput.Trim());
-                        cmd.Parameters.AddWithValue("@pass", model.Password);
 
                         con.Open();
                         using (SqlDataReader r = cmd.ExecuteReader())
                         {
-                            if (r.Read())
+                            if (r.Read() && Crypto.VerifyHashedPassword(r["password"].ToString(), model.Password ?? ""))
                             {
                                 Session["StaffId"] = Convert.ToInt32(r["staff_id"]);
                                 Session["StaffUsername"] = r["username"].ToString();
@@ -149,7 +149,7 @@ namespace InstaVibe.Controllers
                 {
                     cmd.Parameters.AddWithValue("@u", username.Trim());
                     cmd.Parameters.AddWithValue("@e", email.Trim());
-                    cmd.Parameters.AddWithValue("@p", password);
+                    cmd.Parameters.AddWithValue("@p", Crypto.HashPassword(password));
 
                     cmd.ExecuteNonQuery();
                 }
@@ -170,19 +170,18 @@ namespace InstaVibe.Controllers
 
             using (SqlConnection con = new SqlConnection(connectionString))
             {
-                string q = @"SELECT staff_id, username, assigned_roles 
+                string q = @"SELECT staff_id, username, assigned_roles, password
                                  FROM Staffs 
-                                 WHERE username=@u AND password=@p";
+                                 WHERE username=@u";
 
                 using (SqlCommand cmd = new SqlCommand(q, con))
                 {
                     cmd.Parameters.AddWithValue("@u", username.Trim());
-                    cmd.Parameters.AddWithValue("@p", password);
 
                     con.Open();
                     using (SqlDataReader r = cmd.ExecuteReader())
                     {
-                        if (!r.Read())
+                        if (!r.Read() || !Crypto.VerifyHashedPassword(r["password"].ToString(), password))
                         {
                             TempData["ErrorMessage"] = "Invalid staff username or password.";
                             return RedirectToAction("Login", new { role = "Staff" });
@@ -288,7 +287,7 @@ namespace InstaVibe.Controllers
             {
                 con.Open();
                 SqlCommand cmd = new SqlCommand("UPDATE Users SET Password=@Password, ResetToken=NULL WHERE Email=@Email AND ResetToken=@Token", con);
-                cmd.Parameters.AddWithValue("@Password", model.NewPassword);
+                cmd.Parameters.AddWithValue("@Password", Crypto.HashPassword(model.NewPassword));
                 cmd.Parameters.AddWithValue("@Email", model.Email);
                 cmd.Parameters.AddWithValue("@Token", model.Token);
 
@@ -328,7 +327,12 @@ namespace InstaVibe.Controllers
  
                 string year = model.RegistrationNo;
 
-                int year1 = Convert.ToInt32(year.Substring(0, 4));
+                int year1 = ParseJoiningYearFromRegistrationNo(year);
+                if (year1 <= 0)
+                {
+                    TempData["ErrorMessage"] = "Error: Registration failed.";
+                    return View("Login", model);
+                }
                 int curyear = DateTime.Now.Year;
                 int gradyear = year1 + 4;
 

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Data.SqlClient;
 using System.Web.Mvc;
+using System.Web.Helpers;
 using InstaVibe.Models;
 
 
@@ -26,16 +27,15 @@ namespace InstaVibe.Controllers
         {
             using (SqlConnection conn = new SqlConnection(connectionString))
             {
-                string query = "SELECT * FROM Admins WHERE username=@Username AND password=@Password";
+                string query = "SELECT * FROM Admins WHERE username=@Username";
                 SqlCommand cmd = new SqlCommand(query, conn);
 
                 cmd.Parameters.AddWithValue("@Username", username);
-                cmd.Parameters.AddWithValue("@Password", password);
 
                 conn.Open();
                 SqlDataReader dr = cmd.ExecuteReader();
 
-                if (dr.HasRows)
+                if (dr.Read() && Crypto.VerifyHashedPassword(dr["password"].ToString(), password ?? ""))
                 {
                     Session["AdminType"] = "SuperAdmin";
                     Session["AdminUsername"] = username;
@@ -82,21 +82,19 @@ namespace InstaVibe.Controllers
         {
             using (SqlConnection conn = new SqlConnection(connectionString))
             {
-                string query = @"SELECT sub_admin_id, username, role 
+                string query = @"SELECT sub_admin_id, username, role, password
                                  FROM SubAdmins 
-                                 WHERE username=@Username AND password=@Password
+                                 WHERE username=@Username
                                    AND role IS NOT NULL AND LTRIM(RTRIM(role)) <> ''";
                 SqlCommand cmd = new SqlCommand(query, conn);
 
                 cmd.Parameters.AddWithValue("@Username", username);
-                cmd.Parameters.AddWithValue("@Password", password);
 
                 conn.Open();
                 SqlDataReader dr = cmd.ExecuteReader();
 
-                if (dr.HasRows)
+                if (dr.Read() && Crypto.VerifyHashedPassword(dr["password"].ToString(), password ?? ""))
                 {
-                    dr.Read();
 
                     Session["AdminType"] = "SubAdmin";
                     Session["SubAdminId"] = dr["sub_admin_id"].ToString();
@@ -208,7 +206,7 @@ namespace InstaVibe.Controllers
 
                     cmd2.Parameters.AddWithValue("@Username", username);
                     cmd2.Parameters.AddWithValue("@Email", email);
-                    cmd2.Parameters.AddWithValue("@Password", password);
+                    cmd2.Parameters.AddWithValue("@Password", Crypto.HashPassword(password));
                     cmd2.Parameters.AddWithValue("@Role", role);
 
                     cmd2.ExecuteNonQuery();

@@ -139,6 +139,7 @@ namespace InstaVibe.Controllers
 
         // ✅ AJAX: Upload CV (PDF only)
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public JsonResult UploadCV(HttpPostedFileBase cvFile)
         {
             if (Session["UserId"] == null)
@@ -204,6 +205,7 @@ namespace InstaVibe.Controllers
 
         // ✅ AJAX: Update professional info
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public JsonResult UpdateProfessionalInfo(string jobTitle, string companyName,
             string achievements, string graduationYear, string linkedInUrl)
         {

@@ -1,8 +1,8 @@
 -- InstaVibe seed data (MariaDB); safe to load more than once. Load after schema.sql.
 
--- Super admin for /Admin (Admin.Index checks username + password in Admins).
+-- Super admin for /Admin, password admin123 (Admin.Index checks it against this System.Web.Helpers.Crypto hash).
 INSERT INTO Admins (username, password)
-SELECT 'admin', 'admin123' FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM Admins WHERE username = 'admin');
+SELECT 'admin', 'AHuFtddOJ+qMgvf8siw9fcSW78H9y5IX+YroF3/5IOjt9kBl/j93XIASxhO1IJokEA==' FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM Admins WHERE username = 'admin');
 
 -- Quiz questions read by Chat.GetQuizQuestions (up to 5 random per DifficultyLevel); CorrectOption is the option letter.
 INSERT IGNORE INTO QuizQuestions (QuestionID, QuestionText, OptionA, OptionB, OptionC, OptionD, CorrectOption, DifficultyLevel) VALUES

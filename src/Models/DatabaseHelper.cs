@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
+using System.Web.Helpers;
 
 namespace InstaVibe.Models
 {
@@ -52,7 +53,7 @@ namespace InstaVibe.Models
                     cmd.Parameters.AddWithValue("@username", user.Username);
                     cmd.Parameters.AddWithValue("@fullname", user.FullName);
                     cmd.Parameters.AddWithValue("@email", user.Email);
-                    cmd.Parameters.AddWithValue("@password", user.Password);
+                    cmd.Parameters.AddWithValue("@password", Crypto.HashPassword(user.Password));
                     cmd.Parameters.AddWithValue("@regNo", user.RegistrationNo);
                     cmd.Parameters.AddWithValue("@department", user.Department);
                     cmd.Parameters.AddWithValue("@userType", user.UserType);

@@ -56,14 +56,16 @@ namespace InstaVibe.Services
                 p.StartInfo.CreateNoWindow = true;
 
                 p.Start();
-                // Output is read to the end before waiting, so a full pipe cannot block the
-                // scanner; it also means this read can last past the timeout.
-                string stdout = p.StandardOutput.ReadToEnd();
+                // Both pipes are drained in the background, so a full pipe cannot block the
+                // scanner and the timeout below still applies.
+                var stdoutRead = p.StandardOutput.ReadToEndAsync();
+                p.StandardError.ReadToEndAsync();
                 if (!p.WaitForExit(timeoutMs))
                 {
                     try { p.Kill(); } catch { }
                     return (AvScanResult.Error, "Scan timed out.");
                 }
+                string stdout = stdoutRead.Result;
 
                 // MpCmdRun returns 0 for clean, 2 for threats (varies by version)
                 if (p.ExitCode == 0 || stdout.IndexOf("No threats detected", StringComparison.OrdinalIgnoreCase) >= 0)

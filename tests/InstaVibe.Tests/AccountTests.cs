@@ -36,6 +36,7 @@ public class AccountTests
         Assert.Contains("Registration successful! Please wait for admin approval", html);
         Assert.Equal("Student", Site.Scalar("SELECT user_type FROM Users WHERE username = @p0", username));
         Assert.Equal(0, Convert.ToInt32(Site.Scalar("SELECT IsApproved FROM Users WHERE username = @p0", username)));
+        Assert.NotEqual("pw1", Site.Scalar("SELECT password FROM Users WHERE username = @p0", username));
         Assert.Equal(1L, Site.Scalar("SELECT COUNT(*) FROM AdminNotifications WHERE message = @p0",
             $"New user registration: {username} ({email})"));
     }
@@ -52,6 +53,11 @@ public class AccountTests
 
         Assert.False((await site.PostJson("/Account/IsEmailAvailable", ("email", alumnus.Email))).GetBoolean());
         Assert.True((await site.PostJson("/Account/IsEmailAvailable", ("email", Site.Unique("new") + "@campus.example"))).GetBoolean());
+
+        string bad = Site.Unique("reg");
+        Assert.Contains("Error: Registration failed.", await site.Post("/Account/Register", ("Username", bad), ("FullName", "Bad"),
+            ("Email", bad + "@campus.example"), ("Password", "pw1"), ("RegistrationNo", "CS-45"), ("Department", "Computer Science")));
+        Assert.Equal(0L, Site.Scalar("SELECT COUNT(*) FROM Users WHERE username = @p0", bad));
     }
 
     [Fact]
@@ -122,6 +128,7 @@ public class AccountTests
             ("password", "spw"), ("confirmPassword", "spw"));
         Assert.Contains("Staff account created successfully. Please login.", html);
         Assert.Contains("Staff login", html);
+        Assert.NotEqual("spw", Site.Scalar("SELECT password FROM Staffs WHERE username = @p0", staff));
 
         var login = new Site(followRedirects: false);
         Assert.Equal("/Staff/Dashboard", Location(await login.PostForm("/Account/StaffLogin", ("username", staff), ("password", "spw"))));
@@ -166,6 +173,7 @@ public class AccountTests
         Assert.Contains("Password updated successfully.", await site.Post("/Account/ResetPassword",
             ("Email", u.Email), ("Token", token), ("NewPassword", "new-pw"), ("ConfirmPassword", "new-pw")));
         Assert.Equal("/", Location(await new Site(followRedirects: false).Login(u.Username, "new-pw")));
+        Assert.NotEqual("new-pw", Site.Scalar("SELECT password FROM Users WHERE username = @p0", u.Username));
     }
 
     [Fact]
@@ -175,6 +183,7 @@ public class AccountTests
         Assert.Contains("Email not found.", await site.Post("/Account/ForgetPassword", ("Email", Site.Unique("none") + "@campus.example")));
 
         var u = await Approved();
+        object stored = Site.Scalar("SELECT password FROM Users WHERE username = @p0", u.Username);
         await site.Post("/Account/ForgetPassword", ("Email", u.Email));
         string token = Regex.Match(MailTo(u.Email), @"token=([\w-]+)").Groups[1].Value;
 
@@ -182,7 +191,7 @@ public class AccountTests
             ("Email", u.Email), ("Token", token), ("NewPassword", "a1"), ("ConfirmPassword", "b2")));
         Assert.Contains("Invalid or expired token.", await site.Post("/Account/ResetPassword",
             ("Email", u.Email), ("Token", Guid.NewGuid().ToString()), ("NewPassword", "c3"), ("ConfirmPassword", "c3")));
-        Assert.Equal(u.Password, Site.Scalar("SELECT password FROM Users WHERE username = @p0", u.Username));
+        Assert.Equal(stored, Site.Scalar("SELECT password FROM Users WHERE username = @p0", u.Username));
         Assert.Equal(token, Site.Scalar("SELECT ResetToken FROM Users WHERE username = @p0", u.Username));
     }
 }

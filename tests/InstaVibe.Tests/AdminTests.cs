@@ -33,6 +33,7 @@ public class AdminTests
         var admin = new Site();
         Assert.Contains("Invalid username or password!", await admin.Post("/Admin/Index", ("username", Site.AdminUser), ("password", "wrong")));
         string page = await admin.Post("/Admin/Index", ("username", Site.AdminUser), ("password", Site.AdminPassword));
+        Assert.NotEqual(Site.AdminPassword, Site.Scalar("SELECT password FROM Admins WHERE username = @p0", Site.AdminUser));
         foreach (var panel in new[] { "subAdmins", "staffs", "users", "pendingUsers", "posts" })
             Assert.Contains("id=\"" + panel + "\"", page);
 
@@ -54,6 +55,8 @@ public class AdminTests
         Task<JsonElement> Create(string role) => admin.PostJson("/Admin/CreateSubAdmin", ("username", name), ("email", name + "@x.example"), ("password", "pw"), ("role", role));
         Assert.Equal("Invalid role.", (await Create("users,posts")).Msg());
         Assert.True((await Create("posts")).Ok());
+        Assert.NotEqual("pw", Db("SELECT password FROM SubAdmins WHERE username = @p0", name));
+        Assert.Contains(name + " (posts)", await new Site().Post("/Admin/SubAdminLogin", ("username", name), ("password", "pw")));
         Assert.Equal("Username already exists.", (await Create("users")).Msg());
 
         // Listed: staff with tasks; removal clears the tasks and the SubAdmins row.

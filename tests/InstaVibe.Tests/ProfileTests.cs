@@ -1,5 +1,6 @@
 using System.Net.Http.Headers;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Xunit;
 
 // Own, public and alumni profiles (SelfProfile, PublicProfile, AlumniProfile).
@@ -20,19 +21,26 @@ public class ProfileTests
     static async Task<string> FinalPath(Site s, string path) =>
         (await s.Http.GetAsync(path)).RequestMessage!.RequestUri!.AbsolutePath;
 
-    // Posts the CV upload form (field cvFile; no file when fileName is null).
-    static async Task<JsonElement> UploadCV(Site s, string fileName, byte[] bytes)
+    // The anti-forgery field of the alumnus's own page, which its forms send.
+    static async Task<(string, string)> Token(Site s) =>
+        ("__RequestVerificationToken", Regex.Match(await s.Get("/AlumniProfile/Index"), "__RequestVerificationToken.*?value=\"([^\"]+)").Groups[1].Value);
+
+    // Posts the CV upload form (field cvFile; no file when fileName is null; no token when token is null).
+    static async Task<HttpResponseMessage> PostCV(Site s, (string, string)? token, string fileName, byte[] bytes)
     {
         var form = new MultipartFormDataContent();
+        if (token != null) form.Add(new StringContent(token.Value.Item2), token.Value.Item1);
         if (fileName != null)
         {
             var file = new ByteArrayContent(bytes);
             file.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
             form.Add(file, "cvFile", fileName);
         }
-        var r = await s.Http.PostAsync("/AlumniProfile/UploadCV", form);
-        return JsonDocument.Parse(await r.Content.ReadAsStringAsync()).RootElement;
+        return await s.Http.PostAsync("/AlumniProfile/UploadCV", form);
     }
+
+    static async Task<JsonElement> UploadCV(Site s, (string, string)? token, string fileName, byte[] bytes) =>
+        JsonDocument.Parse(await (await PostCV(s, token, fileName, bytes)).Content.ReadAsStringAsync()).RootElement;
 
     [Fact]
     public async Task StudentSeesOwnProfileWithPostsAndCounts()
@@ -142,11 +150,12 @@ public class ProfileTests
         var s = new Site();
         var alum = await s.SignedInUser(AlumnusYear);
         string job = Site.Unique("Engineer "), company = Site.Unique("Co ");
-        var r = await s.PostJson("/AlumniProfile/UpdateProfessionalInfo", ("jobTitle", "First"), ("companyName", company),
+        var token = await Token(s);
+        var r = await s.PostJson("/AlumniProfile/UpdateProfessionalInfo", token, ("jobTitle", "First"), ("companyName", company),
             ("achievements", "Prize"), ("graduationYear", "2019"), ("linkedInUrl", "https://linkedin.example/in/x"));
         Assert.True(r.GetProperty("success").GetBoolean());
         Assert.Contains("First", await s.Get("/AlumniProfile/Index"));
-        await s.PostJson("/AlumniProfile/UpdateProfessionalInfo", ("jobTitle", job), ("companyName", company),
+        await s.PostJson("/AlumniProfile/UpdateProfessionalInfo", token, ("jobTitle", job), ("companyName", company),
             ("achievements", "Prize"), ("graduationYear", "2019"), ("linkedInUrl", "https://linkedin.example/in/x"));
         Assert.Equal(1L, Convert.ToInt64(Site.Scalar("SELECT COUNT(*) FROM alumni_profiles WHERE user_id = @p0", alum.Id)));
 
@@ -159,7 +168,10 @@ public class ProfileTests
         foreach (var text in new[] { job, company, "Prize", "2019", "https://linkedin.example/in/x", "Not following" })
             Assert.Contains(text, pub);
         Assert.DoesNotContain("name=\"jobTitle\"", pub);
-        Assert.False((await new Site().PostJson("/AlumniProfile/UpdateProfessionalInfo", ("jobTitle", "x"))).GetProperty("success").GetBoolean());
+        Assert.False((await s.PostForm("/AlumniProfile/UpdateProfessionalInfo", ("jobTitle", "forged"))).IsSuccessStatusCode);
+        Assert.Contains(job, await s.Get("/AlumniProfile/Index"));
+        await s.Get("/Account/Logout");
+        Assert.False((await s.PostJson("/AlumniProfile/UpdateProfessionalInfo", token, ("jobTitle", "x"))).GetProperty("success").GetBoolean());
     }
 
     [Fact]
@@ -168,7 +180,7 @@ public class ProfileTests
         var s = new Site();
         var alum = await s.SignedInUser(AlumnusYear);
         byte[] pdf = System.Text.Encoding.ASCII.GetBytes("%PDF-1.4\n" + Site.Unique("cv") + "\n%%EOF\n");
-        var r = await UploadCV(s, "my cv.PDF", pdf);
+        var r = await UploadCV(s, await Token(s), "my cv.PDF", pdf);
         Assert.True(r.GetProperty("success").GetBoolean());
         string url = r.GetProperty("cvUrl").GetString()!;
         Assert.StartsWith("/Uploads/CVs/", url);
@@ -178,14 +190,17 @@ public class ProfileTests
     }
 
     [Fact]
-    public async Task UploadCvRefusesNonPdfMissingFileAndNoSession()
+    public async Task UploadCvRefusesNoTokenNonPdfMissingFileAndNoSession()
     {
         var s = new Site();
         var alum = await s.SignedInUser(AlumnusYear);
         var pdf = new byte[] { 0x25, 0x50, 0x44, 0x46 };
-        Assert.Equal("Only PDF allowed", (await UploadCV(s, "cv.docx", pdf)).GetProperty("message").GetString());
-        Assert.Equal("No file selected", (await UploadCV(s, null, null)).GetProperty("message").GetString());
-        Assert.Equal("Not logged in", (await UploadCV(new Site(), "cv.pdf", pdf)).GetProperty("message").GetString());
+        var token = await Token(s);
+        Assert.False((await PostCV(s, null, "cv.pdf", pdf)).IsSuccessStatusCode);
+        Assert.Equal("Only PDF allowed", (await UploadCV(s, token, "cv.docx", pdf)).GetProperty("message").GetString());
+        Assert.Equal("No file selected", (await UploadCV(s, token, null, null)).GetProperty("message").GetString());
+        await s.Get("/Account/Logout");
+        Assert.Equal("Not logged in", (await UploadCV(s, token, "cv.pdf", pdf)).GetProperty("message").GetString());
         Assert.Null(Site.Scalar("SELECT cv_url FROM alumni_profiles WHERE user_id = @p0", alum.Id));
     }
 }
