@@ -136,7 +136,8 @@ namespace InstaVibe.Controllers
         public JsonResult GetMessages(int senderId, int receiverId)
         {
             List<object> messages = new List<object>();
-            if (Session["UserId"] == null || (Convert.ToInt32(Session["UserId"]) != senderId && Convert.ToInt32(Session["UserId"]) != receiverId))
+            int currentUserId = Convert.ToInt32(Session["UserId"]);
+            if (Session["UserId"] == null || (currentUserId != senderId && currentUserId != receiverId))
                 return Json(new { success = false, message = "Not authenticated." }, JsonRequestBehavior.AllowGet);
 
             using (SqlConnection conn = new SqlConnection(connectionString))
