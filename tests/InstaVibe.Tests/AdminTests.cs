@@ -1,5 +1,4 @@
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using Xunit;
 
 // Admin, sub-admin and staff dashboards.
@@ -120,7 +119,7 @@ public class AdminTests
         await a.Post("/Home/ToggleLike", ("postId", bPost));
         await a.Post("/Home/PostComment", ("postId", bPost), ("text", "thanks"));
         await a.Post("/Chat/SendMessage", ("senderId", aId.ToString()), ("receiverId", bId.ToString()), ("messageText", "hi"));
-        string token = Regex.Match(await a.Get("/Notes/AllNotes"), "Token\" type=\"hidden\" value=\"([^\"]+)").Groups[1].Value;
+        string token = await a.Token("/Notes/AllNotes");
         await a.Http.PostAsync("/Notes/UploadNote", new MultipartFormDataContent { { new StringContent(token), "__RequestVerificationToken" },
             { new ByteArrayContent("notes"u8.ToArray()), "file", "n.txt" }, { new StringContent("Title"), "title" } });
         string[] rows = { "Users WHERE user_id = @p0", "Posts WHERE user_id = @p0", "Likes WHERE post_id = @p1 OR user_id = @p0",

@@ -160,7 +160,7 @@ public class ChatTests
 
     static async Task<Func<string, string, Task<JsonElement>>> ScheduleForm(Site site, int receiver)
     {
-        string token = Regex.Match(await site.Get("/Chat/Message?userId=" + receiver), "__RequestVerificationToken.*?value=\"([^\"]+)").Groups[1].Value;
+        string token = await site.Token("/Chat/Message?userId=" + receiver);
         return (text, when) => site.PostJson("/Chat/ScheduleMessage", ("__RequestVerificationToken", token),
             ("ReceiverId", receiver + ""), ("MessageText", text), ("ScheduledUtc", when));
     }

@@ -12,8 +12,7 @@ public class NotesTests
     static async Task<HttpResponseMessage> Upload(Site site, string fileName, byte[] bytes, string title,
         string courseCode = "CS-101", string subject = "Physics", string semester = "1st Semester")
     {
-        string page = await site.Get("/Notes/AllNotes");
-        string token = Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        string token = await site.Token("/Notes/AllNotes");
         var form = new MultipartFormDataContent
         {
             { new StringContent(token), "__RequestVerificationToken" }, { new StringContent(title), "title" },

@@ -1,6 +1,5 @@
 using System.Net.Http.Headers;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using Xunit;
 
 // Own, public and alumni profiles (SelfProfile, PublicProfile, AlumniProfile).
@@ -23,7 +22,7 @@ public class ProfileTests
 
     // The anti-forgery field of the alumnus's own page, which its forms send.
     static async Task<(string, string)> Token(Site s) =>
-        ("__RequestVerificationToken", Regex.Match(await s.Get("/AlumniProfile/Index"), "__RequestVerificationToken.*?value=\"([^\"]+)").Groups[1].Value);
+        ("__RequestVerificationToken", await s.Token("/AlumniProfile/Index"));
 
     // Posts the CV upload form (field cvFile; no file when fileName is null; no token when token is null).
     static async Task<HttpResponseMessage> PostCV(Site s, (string, string)? token, string fileName, byte[] bytes)

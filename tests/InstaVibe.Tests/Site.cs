@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using MySqlConnector;
 using Xunit;
 
@@ -31,6 +32,10 @@ public class Site
         JsonDocument.Parse(await Post(path, fields)).RootElement;
 
     public async Task<JsonElement> GetJson(string path) => JsonDocument.Parse(await Get(path)).RootElement;
+
+    // The anti-forgery token that the page at path puts in its form.
+    public async Task<string> Token(string path) =>
+        Regex.Match(await Get(path), "__RequestVerificationToken.*?value=\"([^\"]+)").Groups[1].Value;
 
     // Registers through Account/Register (pending until approved); returns the username, also used as password stem.
     public async Task<(string Username, string Email, string Password)> Register(int joiningYear = 0, string fullName = null)
